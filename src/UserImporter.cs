@@ -21,6 +21,11 @@ namespace ADImporter
         /// </summary>
         static HttpClient client = new HttpClient() { Timeout = TimeSpan.FromSeconds(600) };
 
+        /// <summary>
+        /// The cloud user-import API: CLOUD_API_URL when it is set.
+        /// </summary>
+        static readonly string cloudApiUrl = Environment.GetEnvironmentVariable("CLOUD_API_URL") ?? "https://cloud.example/api/UserImport";
+
         private LdapSource source;
         public List<string> status = new List<string>();
         public IList<UserSync> usersToPost = new List<UserSync>();
@@ -460,7 +465,7 @@ namespace ADImporter
             // Adds TLS 1.2 to the process-wide protocol set, which .NET Framework 4.6.1 may not
             // enable by default.
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            HttpResponseMessage response = await client.GetAsync("https://cloud.example/api/UserImport").ConfigureAwait(false);
+            HttpResponseMessage response = await client.GetAsync(cloudApiUrl).ConfigureAwait(false);
 
             if (response.IsSuccessStatusCode)
             {
@@ -486,7 +491,7 @@ namespace ADImporter
             UsersPost up = new UsersPost();
             up.Users = usersToPost;
             up.SendPassword = source.Config.SendPassword;
-            HttpResponseMessage response = await client.PostAsJsonAsync("https://cloud.example/api/UserImport", up).ConfigureAwait(false);
+            HttpResponseMessage response = await client.PostAsJsonAsync(cloudApiUrl, up).ConfigureAwait(false);
             // Throws on a failed status, so the else branch below never runs.
             response.EnsureSuccessStatusCode();
 
@@ -516,7 +521,7 @@ namespace ADImporter
             _log.Info("HTTP-DELETE");
             UsersDelete ud = new UsersDelete(usersToDelete);
             ud.IdentificationCode = source.Config.IdentificationCode;
-            HttpResponseMessage response = await client.DeleteAsJsonAsync("https://cloud.example/api/UserImport", ud).ConfigureAwait(false);
+            HttpResponseMessage response = await client.DeleteAsJsonAsync(cloudApiUrl, ud).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
 
             _log.Info("HTTPStatusCode: {0}", response.StatusCode.ToString());
