@@ -211,9 +211,9 @@ namespace ADImporter
                 // An unparsable UserAccountControl leaves IsEnabled at its default false.
                 if (int.TryParse(temp.UserAccountControl, out userAccountControl))
                 {
-                    // 514 is 512 plus the disabled bit 2; 66050 is 514 plus 65536. Other values
-                    // carrying bit 2 still count as enabled here.
-                    if (userAccountControl == 514 || userAccountControl == 66050)
+                    // Bit 2 (ACCOUNTDISABLE) marks a disabled account, as in the filter that
+                    // deleteUsers builds: 514, 546 and 66050 among others.
+                    if ((userAccountControl & 2) != 0)
                     {
                         t.IsEnabled = false;
                         // When deleting, disabled directory users are skipped so their cloud
