@@ -383,7 +383,7 @@ namespace ADImporter
                     userAD.SingleSignOnUsername != userCloud.SingleSignOnUsername)
             {
                 t.SingleSignOnUsername = userAD.SingleSignOnUsername;
-                isDifferent |= true;
+                isDifferent = true;
             }
             else
             {
@@ -393,7 +393,7 @@ namespace ADImporter
             if (userAD.GivenName != null && userAD.GivenName != string.Empty && userAD.GivenName != userCloud.GivenName)
             {
                 t.GivenName = userAD.GivenName;
-                isDifferent |= true;
+                isDifferent = true;
             }
             else
             {
@@ -403,7 +403,7 @@ namespace ADImporter
             if (userAD.Surname != null && userAD.Surname != string.Empty && userAD.Surname != userCloud.Surname)
             {
                 t.Surname = userAD.Surname;
-                isDifferent |= true;
+                isDifferent = true;
             }
             else
             {
@@ -413,7 +413,7 @@ namespace ADImporter
             if (userAD.Department != null && userAD.Department != string.Empty && userAD.Department != userCloud.Department)
             {
                 t.Department = userAD.Department;
-                isDifferent |= true;
+                isDifferent = true;
             }
             else
             {
@@ -424,7 +424,7 @@ namespace ADImporter
             if (userAD.Pin != null && userAD.Pin != userCloud.Pin)
             {
                 t.Pin = userAD.Pin;
-                isDifferent |= true;
+                isDifferent = true;
             }
             else
             {
@@ -458,7 +458,7 @@ namespace ADImporter
             }
         }
 
-        async Task<IList<UserSync>> GetUsersAsync(string IC)
+        async Task<IList<UserSync>> GetUsersAsync(string identificationCode)
         {
             _log.Info("HTTP-GET");
             IList<UserSync> iSync = null;
