@@ -16,9 +16,9 @@ namespace ADImporter {
 		/// </summary>
 		public static List<KeyValuePair<string, string>> ParseDistinguishedName(string input) {
 			int i = 0, j = 0, k = 0;
-			char[] arr = new char[50];
-			char[] arr2 = new char[200];
-            bool ad = true;
+			char[] nameChars = new char[50];
+			char[] valueChars = new char[200];
+            bool inName = true;
             string name;
             string value;
 			List<KeyValuePair<string, string>> ret = new List<KeyValuePair<string, string>>();
@@ -26,33 +26,33 @@ namespace ADImporter {
 				char c = input[i++];
 				switch (c) {
 				case '=':
-					ad = false;
+					inName = false;
 					break;
 				case ',':
-					ad = true;
-                    name = new string(arr, 0, j);
-					value = new string(arr2, 0, k);
+					inName = true;
+                    name = new string(nameChars, 0, j);
+					value = new string(valueChars, 0, k);
 					ret.Add(new KeyValuePair<string, string>(name, value));
 					j = k = 0;
 					break;
 				case '\\':
-					arr2[k++] = c;
+					valueChars[k++] = c;
 					// A trailing backslash makes this read past the end of the input and throw.
-					arr2[k++] = input[i++];
+					valueChars[k++] = input[i++];
 					break;
 				default:
-					if (ad) {
-						arr[j++] = c;
+					if (inName) {
+						nameChars[j++] = c;
 					} else {
-						arr2[k++] = c;
+						valueChars[k++] = c;
 					}
 					break;
 				}
 			}
             // The last pair has no closing comma, so it is added here; empty input still yields
             // one pair with empty name and value.
-            name = new string(arr, 0, j);
-            value = new string(arr2, 0, k);
+            name = new string(nameChars, 0, j);
+            value = new string(valueChars, 0, k);
             ret.Add(new KeyValuePair<string, string>(name, value));
             return ret;
 		}
